@@ -164,7 +164,7 @@ public sealed class GamePanel : UserControl
         artifact.Text = profile.SelectedIndex == 0
             ? "https://maven.minecraftforge.net/net/minecraftforge/forge/1.12.2-14.23.5.2864/forge-1.12.2-14.23.5.2864-installer.jar" : "";
         checksum.Text = profile.SelectedIndex == 0
-            ? "2c0065938de6df6f3deb4a08a3018940a1cc86111adb34a3be55d657857a11cc" : "";
+            ? PinnedArtifacts.ForgeSha256 : "";
     }
 
     private void Status(string message)

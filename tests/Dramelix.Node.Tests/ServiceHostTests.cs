@@ -52,6 +52,16 @@ public class ServiceHostTests {
  }
 
  [Fact]
+ public void LocalGameToolsStayOnTheUsersGamesWhenTheMachineIsBoundToAnotherNode(){
+  var root=MachineIdentity.Root; MachineIdentity.Root=FakeCloud.TempRoot();
+  try{
+   File.WriteAllText(Path.Combine(MachineIdentity.Root,"binding.json"),Wire.Json(Wire.Obj("node_id","0b0c9f1e-51a3-4c56-9a55-6a5f1b6f0a11","owner_sid","S-1-5-21-1-2-3-1001","workforce",false)));
+   Assert.Equal("MACHINE_BINDING_NODE_MISMATCH",Assert.Throws<NodeError>(()=>ServiceHost.ConfigureLocalGameTools(Identity)).Code);
+   Assert.Null(ManagedGames.RootOverride);
+  }finally{ MachineIdentity.Root=root; }
+ }
+
+ [Fact]
  public void InstallRefusesAProtectedServiceBeforeTheCloudOrTheServiceManager(){
   var cloud=new FakeCloud(); var setup=new Setup();
   Assert.Equal("PROTECTED_SERVICE_REFUSED",Assert.Throws<NodeError>(()=>ServiceHost.InstallExisting(Identity,"token",new[]{"Spooler","WinDefend"},cloud,setup,false,new string[0],false)).Code);

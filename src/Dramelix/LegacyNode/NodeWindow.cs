@@ -41,7 +41,8 @@ public sealed class NodeWindow : Form {
   var layout = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1 };
   layout.Controls.Add(new Label { Text = "Sign in to manage enrolled nodes or connect this PC to Dramelix Cloud", AutoSize = true, MaximumSize = new Size(780, 0), Font = new Font(Font, FontStyle.Bold), Margin = new Padding(0,0,0,18) });
   layout.Controls.Add(new Label { Text = "Cloud API origin (HTTPS, or your encrypted Tailscale address)", AutoSize = true });
-  origin.Text = "https://203.0.113.18:9100"; origin.Width = 680; layout.Controls.Add(origin);
+  // DRAMELIX_CLOUD_ORIGIN points a trial run at another Cloud, such as a stand-in on this machine.
+  origin.Text = Environment.GetEnvironmentVariable("DRAMELIX_CLOUD_ORIGIN") ?? "https://203.0.113.18:9100"; origin.Width = 680; layout.Controls.Add(origin);
   layout.Controls.Add(new Label { Text = "Existing Cloud owner or operator email", AutoSize = true, Margin = new Padding(0,16,0,0) });
   email.Width = 480; layout.Controls.Add(email);
   layout.Controls.Add(new Label { Text = "Cloud password — kept only in this private form", AutoSize = true, Margin = new Padding(0,16,0,0) });
