@@ -165,8 +165,10 @@ public sealed class NodeWindow : Form {
   if (enrollment.SessionBearer != bearer || enrollment.SessionOrigin != origin
    || enrollment.SessionTenant != tenant)
    throw new NodeError("SIGN_IN_SESSION_CHANGED");
-  // Panels may reach only the game-server and node API prefixes. An ordinal prefix check is used,
-  // so any other path is refused before it is sent.
+  // A panel's read of the current account is answered with the fresh one just fetched.
+  if (path == "/api/v1/auth/me" && body == null) return current;
+  // Otherwise panels may reach only the game-server and node API prefixes. An ordinal prefix check
+  // is used, so any other path is refused before it is sent.
   if (!path.StartsWith("/api/v1/game-servers", StringComparison.Ordinal)
    && !path.StartsWith("/api/v1/nodes", StringComparison.Ordinal))
    throw new NodeError("PANEL_API_PATH_REFUSED");
