@@ -51,6 +51,20 @@ public class ServiceHostTests {
   }
  }
 
+ /// <summary>
+ /// On a machine bound to the machine services, the Run entry's --startup starts the signed-in
+ /// user's helper, not a per-user agent: the broker's hand-over is answered.
+ /// </summary>
+ [Fact]
+ public void StartupOnABoundMachineStartsTheUserHelper(){
+  var exe=typeof(ServiceHost).Assembly.Location; var binding=Path.Combine(MachineIdentity.Root,"binding.json");
+  Directory.CreateDirectory(MachineIdentity.Root); File.WriteAllText(binding,Wire.Json(Wire.Obj("node_id",NodeId,"owner_sid","S-1-5-21-1-2-3-1001","workforce",false)));
+  using(var startup=Process.Start(new ProcessStartInfo("mono","\""+exe+"\" --startup"){UseShellExecute=false})){
+   try{ Assert.Equal(true,Broker().Execute("desktop",Reviewed("desktop","capture",NodeId))["ok"]); }
+   finally{ File.Delete(binding); startup.Kill(); Process.Start("pkill","-f -- --user-helper").WaitForExit(); }
+  }
+ }
+
  [Fact]
  public void LocalGameToolsStayOnTheUsersGamesWhenTheMachineIsBoundToAnotherNode(){
   var root=MachineIdentity.Root; MachineIdentity.Root=FakeCloud.TempRoot();

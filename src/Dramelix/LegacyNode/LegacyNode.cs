@@ -21,6 +21,8 @@ public static class LegacyNode {
     case "": Application.Run(new NodeWindow()); break;
     case "--service-setup": SystemPanel.SetupWindow(); break;
     case "--startup": {
+     // A machine bound to the machine services has no per-user agent: the broker holds the node.
+     if(File.Exists(ServiceHost.BindingPath)){ try{ ServiceHost.StartVisibleUserHelper(); }catch{} Application.Run(new NodeWindow()); break; }
      var identity=IdentityStore.Load(DataRoot); if(identity==null)throw new NodeError("SAVED_NODE_IDENTITY_REQUIRED");
      var agent=new Agent(new CloudTransport(),identity,DataRoot); agent.Start();
      try{ Application.Run(new NodeWindow(agent)); }finally{ agent.Stop(); }

@@ -21,7 +21,7 @@ public static class ServiceHost {
  const string BrokerName = "DramelixNodeBroker";
  const string WorkerName = "DramelixNodeWorker";
  static string GamesRoot { get { return Path.Combine(MachineIdentity.WorkerRoot,"games"); } }
- static string BindingPath { get { return Path.Combine(MachineIdentity.Root,"binding.json"); } }
+ internal static string BindingPath { get { return Path.Combine(MachineIdentity.Root,"binding.json"); } }
 
  /// <summary>
  /// Points the signed-in user's local game tools (keys, mods, folders) at the worker's games, as
