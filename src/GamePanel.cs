@@ -344,7 +344,7 @@ public sealed class GamePanel : UserControl
             // again because the create call may have taken longer than the 20-second window.
             Journal(receipt, dispatch); FreshNode();
             Dispatch(id, "install", receipt, dispatch);
-            Status("Install command acknowledged for " + id + ". Refresh to observe the node's real result. A failed or uncertain install is preserved and is never automatically repeated."); RefreshFleet();
+            RefreshFleet(); Status("Install command acknowledged for " + id + ". Refresh to observe the node's real result. A failed or uncertain install is preserved and is never automatically repeated.");
         });
     }
 

@@ -182,7 +182,7 @@ public sealed class MinecraftPlayersPanel : UserControl {
     private bool Reconcile(Dictionary<string,object> record,string file){
       // With no pending request, a prior request must have a cached receipt that still validates;
       // a journal that never sent anything is treated as resolved.
-      if(!Flag(record,"pending")){if(Text(record,"request_id").Length==0)return true;object receipt;if(!record.TryGetValue("receipt",out receipt)||!(receipt is Dictionary<string,object>)||!Observe(record,Map(receipt),file))throw new NodeError("PLAYER_CACHED_RECEIPT_INVALID");return true;}
+      if(!Flag(record,"pending")){if(Text(record,"request_id").Length==0)return true;object receipt;if(!record.TryGetValue("receipt",out receipt)||!(receipt is Dictionary<string,object>)||!Observe(record,Map(receipt),file))throw new NodeError("PLAYER_CACHED_RECEIPT_INVALID");Message("Known historical player command result: "+Wire.Json(receipt));return true;}
       int version=epoch;Check(version);
       string path="/api/v1/game-servers/"+Wire.Uuid(Text(record,"server_id"))+"/players/"+Wire.Uuid(Text(record,"player_id"))+"/requests/"+Wire.Uuid(Text(record,"request_id"));
       var reply=Map(Request(path,null));Check(version);

@@ -33,7 +33,7 @@ public class PanelTests {
   object result=Wire.Obj("ok",false,"error","UNSUPPORTED_FILE_OPERATION");
   if(op=="capture"){ using(var bitmap=new Bitmap(4,3))using(var png=new MemoryStream()){ bitmap.Save(png,ImageFormat.Png); result=Wire.Obj("ok",true,"png_b64",Convert.ToBase64String(png.ToArray())); } }
   if(op=="roots")result=Wire.Obj("ok",true,"roots",new object[]{Wire.Obj("root_id","2d6f2b1c-3a4e-4f5a-8b6c-7d8e9f0a1b2c","name","share","path",@"C:\share","writable",true)});
-  if(op=="mkdir")result=Wire.Obj("ok",true);
+  if(op=="mkdir"||op=="service_restart")result=Wire.Obj("ok",true);
   return Wire.Obj("node_id",NodeId,"request_id",asked["request_id"],"op",op,"status","succeeded","outcome_known",true,"command_id",Guid.NewGuid().ToString(),"result",result);
  }
 
@@ -78,7 +78,7 @@ public class PanelTests {
   }
  }
  [Fact]
- public void PlayersPanelConnectsAPlayerAndRefusesASlashCommandBeforeSendingIt(){
+ public void PlayersPanelConnectsAPlayerReadsItsKnownOutcomeAndRefusesASlashCommandBeforeSendingIt(){
   const string Server="3c1d2e4f-5a6b-4c7d-8e9f-0a1b2c3d4e5f", Player="6b76fe4d-aab8-4522-a641-ca654a5ef5f3";
   var server=Wire.Obj("id",Server,"name","survival","game_type","minecraft","node_id",NodeId);
   Func<string,object,object> cloud=(path,body)=>{
@@ -99,11 +99,38 @@ public class PanelTests {
    Click(panel,"Connect selected real player");
    Until(()=>Shown(panel).Contains("saved. Use Read to observe"));
    Assert.Equal("connect",sent[0]["op"]); Assert.Equal(Player,sent[0]["client_node_id"]); Assert.Equal(NodeId,sent[0]["expected_server_node_id"]);
+   Until(()=>All(panel).OfType<Button>().All(b=>b.Enabled));
+   Click(panel,"Read / reconcile last request");
+   Until(()=>Shown(panel).Contains("Known historical player command result"));
    boxes[3].Text="{\"type\":\"chat\",\"text\":\" /op me\"}";
    Until(()=>All(panel).OfType<Button>().All(b=>b.Enabled));
    Click(panel,"Send typed action");
    Until(()=>Shown(panel).Contains("PLAYER_ACTION_INVALID"));
    Assert.Single(sent);
+  }
+ }
+ [Fact]
+ public void SystemPanelStartsNoChangeWhileTheLastOutcomeIsStillBeingRead(){
+  var receipt=Path.Combine(LegacyNode.DataRoot,"system-control",NodeId+".json"); File.Delete(receipt); File.Delete(Path.Combine(LegacyNode.DataRoot,"system-read",NodeId+".json"));
+  var readback=new System.Threading.ManualResetEventSlim(); int reads=0;
+  Func<string,object,object> cloud=(path,body)=>{ var answer=Node(path,body); if(body==null&&path.Contains("/control-requests/")&&System.Threading.Interlocked.Increment(ref reads)==1)readback.Wait(5000); return answer; };
+  var panel=new SystemPanel(cloud,()=>NodeId,delegate{});
+  using(var form=Show(panel)){
+   try{
+    panel.SetSession(true);
+    Click(panel,"Select an enrolled system node");
+    Until(()=>All(panel).OfType<ComboBox>().First().Items.Count==1);
+    All(panel).OfType<TextBox>().ElementAt(1).Text=Host;
+    Click(panel,"service restart");
+    Until(()=>Shown(panel).Contains("Canonical system request acknowledged"));
+    Until(()=>All(panel).OfType<Button>().All(b=>b.Enabled));
+    Click(panel,"Read exact last system outcomes");
+    Click(panel,"service stop");
+    for(int i=0;i<40;i++){ Application.DoEvents(); System.Threading.Thread.Sleep(25); }
+    readback.Set();
+    Until(()=>Shown(panel).Contains("Saved system change resolved."));
+    Assert.Equal(sent.Last()["request_id"],Wire.Map(Wire.Parse(File.ReadAllText(receipt)))["request_id"]);
+   }finally{ File.Delete(receipt); }
   }
  }
 }

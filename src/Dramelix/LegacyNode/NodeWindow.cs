@@ -213,8 +213,11 @@ public sealed class NodeWindow : Form {
    // A local agent is started only when no machine binding file exists. With a binding present,
    // the visible user helper is started below and local game tools are configured above instead.
    if (agent == null && !System.IO.File.Exists(System.IO.Path.Combine(MachineIdentity.Root, "binding.json"))) {
-    agent = new Agent(cloud, identity, LegacyNode.DataRoot);
-    agent.Status = SetStatus; agent.Start();
+    var started = new Agent(cloud, identity, LegacyNode.DataRoot);
+    started.Status = SetStatus; agent = started; started.Start();
+    // A disconnect that landed after the epoch check above found no agent to stop, so the one
+    // started here is stopped again.
+    if (attempt != Interlocked.CompareExchange(ref authEpoch, 0, 0)) { started.Stop(); if (agent == started) agent = null; return; }
    }
    if (System.IO.File.Exists(System.IO.Path.Combine(MachineIdentity.Root, "binding.json"))) {
     try { ServiceHost.StartVisibleUserHelper(); } catch { }
