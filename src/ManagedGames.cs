@@ -1,27 +1,18 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Diagnostics.Eventing;
-using System.Diagnostics.Eventing.Reader;
 using System.IO;
 using System.Management;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
-using System.ServiceProcess;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.IO.Compression;
 using System.Net;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
-using System.Drawing;
 
 public static class ManagedGames {
     static readonly object Gate = new object();

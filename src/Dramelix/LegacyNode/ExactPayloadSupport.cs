@@ -1,8 +1,4 @@
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Security.AccessControl;
-using System.Security.Cryptography;
-using Dramelix.LegacyNode;
 
 /// <summary>
 /// Holds a fixed SHA-256 hex digest for the Forge artifact, so a downloaded file can be matched

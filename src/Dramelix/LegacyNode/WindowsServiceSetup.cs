@@ -1,9 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.ServiceProcess;
-
-using Dramelix.LegacyNode;
 
 namespace Dramelix.LegacyNode {
     public sealed class WindowsServiceSetup : IServiceSetup {
