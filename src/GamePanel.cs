@@ -42,7 +42,7 @@ public sealed class GamePanel : UserControl
         if (IsDisposed) return;
         // Called from worker threads. BeginInvoke throws once the handle is gone, and that is
         // swallowed because the control is closing.
-        if (InvokeRequired) { try { BeginInvoke(new Action<bool>(SetSession), (object)ready); } catch { } return; }
+        if (InvokeRequired) { try { BeginInvoke(new Action<bool>(SetSession), ready); } catch { } return; }
         SessionReady = ready;
         // Buttons stay disabled while an operation runs, even if the session becomes ready.
         foreach (Button b in buttons) b.Enabled = ready && !busy;
@@ -115,12 +115,7 @@ public sealed class GamePanel : UserControl
             Run(delegate { RefreshFleet(); ReconcileLast(row.Id); });
         });
         foreach (string op in new[] { "health", "start", "stop" })
-        {
-            // A separate copy of the loop variable is captured per iteration, so each button keeps
-            // its own op.
-            string selectedOp = op;
-            MakeButton(controls, char.ToUpper(op[0]) + op.Substring(1), delegate { Control(selectedOp); });
-        }
+            MakeButton(controls, char.ToUpper(op[0]) + op.Substring(1), delegate { Control(op); });
         MakeButton(controls, "Save FiveM key locally", SaveKey);
         MakeButton(controls, "Add mods / scripts locally", AddFiles);
         MakeButton(controls, "Open selected server folder", OpenFolder);
@@ -184,7 +179,6 @@ public sealed class GamePanel : UserControl
         foreach (Button b in buttons) b.Enabled = false;
         ThreadPool.QueueUserWorkItem(delegate
         {
-            Action restore = null;
             try { action(); }
             catch (NodeError e) { Status(e.Code + ". No automatic retry; inspect the recorded outcome before repeating."); }
             catch (InvalidOperationException e) { Status(e.Message); }
@@ -195,8 +189,7 @@ public sealed class GamePanel : UserControl
                 // handle is gone, it is skipped.
                 if (!IsDisposed) try
                 {
-                    if (restore == null) restore = delegate { busy = false; foreach (Button b in buttons) b.Enabled = SessionReady; };
-                    BeginInvoke(restore);
+                    BeginInvoke(new Action(delegate { busy = false; foreach (Button b in buttons) b.Enabled = SessionReady; }));
                 }
                 catch { }
             }
@@ -246,8 +239,7 @@ public sealed class GamePanel : UserControl
     private Dictionary<string, object> FreshNode()
     {
         string node = Wire.Uuid(NodeId());
-        object value = Request("/api/v1/nodes", null);
-        System.Collections.IEnumerable nodes = value as System.Collections.IEnumerable; if (nodes == null) throw new InvalidOperationException("Cloud node observation unavailable");
+        System.Collections.IEnumerable nodes = Request("/api/v1/nodes", null) as System.Collections.IEnumerable; if (nodes == null) throw new InvalidOperationException("Cloud node observation unavailable");
         foreach (object raw in nodes)
         {
             Dictionary<string, object> item = Map(raw);
@@ -270,9 +262,8 @@ public sealed class GamePanel : UserControl
     private void RefreshFleet()
     {
         string nodeId = NodeId();
-        object list = Request("/api/v1/game-servers", null);
         List<ServerRow> rows = new List<ServerRow>();
-        System.Collections.IEnumerable source = list as System.Collections.IEnumerable;
+        System.Collections.IEnumerable source = Request("/api/v1/game-servers", null) as System.Collections.IEnumerable;
         if (source == null) throw new InvalidOperationException("Fleet response unavailable");
         foreach (object item in source)
         {

@@ -16,7 +16,7 @@ public sealed class NodeWindow : Form {
  readonly Enrollment enrollment;
  Agent agent;
  System.Collections.Generic.Dictionary<string, object> identity;
- Control games;
+ GamePanel games;
  RemotePanel remote;
  SystemPanel systemPanel;
  MinecraftPlayersPanel players;
@@ -141,9 +141,8 @@ public sealed class NodeWindow : Form {
   if (remote != null) remote.SetSession(ready);
   if (systemPanel != null) systemPanel.SetSession(ready);
   if (players != null) players.SetSession(ready);
-  var panel = games as GamePanel;
   // The games panel stays off in controller-only mode because it works on this PC's own node id.
-  if (panel != null) panel.SetSession(ready && !controllerOnly);
+  if (games != null) games.SetSession(ready && !controllerOnly);
  }
  object RequestFromPanel(string path, object body) {
   string bearer = enrollment.SessionBearer;
