@@ -290,10 +290,10 @@ public static class FilesControl {
             long offset=Number(args,"offset",4294967296), length=Number(args,"length",262144); if (length<1) throw new NodeError("INVALID_FILE_NUMBER");
             using (var f=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read)) {
                 if (offset>f.Length) throw new NodeError("FILE_OFFSET_MISMATCH");
-                long total=f.Length; f.Position=offset; byte[] data=new byte[(int)Math.Min(length,total-offset)]; int total_read=0,got;
-                while(total_read<data.Length&&(got=f.Read(data,total_read,data.Length-total_read))>0)total_read+=got;
+                long total=f.Length; f.Position=offset; byte[] data=new byte[(int)Math.Min(length,total-offset)]; int totalRead=0,got;
+                while(totalRead<data.Length&&(got=f.Read(data,totalRead,data.Length-totalRead))>0)totalRead+=got;
                 // A short read means the file shrank after its size was taken.
-                if(total_read!=data.Length)throw new NodeError("FILE_CHANGED_DURING_READ");
+                if(totalRead!=data.Length)throw new NodeError("FILE_CHANGED_DURING_READ");
                 return Wire.Obj("ok",true,"offset",offset,"total_bytes",total,"data_b64",Convert.ToBase64String(data),"sha256",Wire.Sha(data),"modified_at",File.GetLastWriteTimeUtc(path).ToString("o"));
             }
         }

@@ -83,13 +83,13 @@ public sealed class GamePanel : UserControl
         page.Controls.Add(checksum);
         Add(page, "Installed Java executable on this node (Minecraft only)");
         page.Controls.Add(java);
-        Button jp = new Button { Text = "Choose java.exe", AutoSize = true };
-        jp.Click += delegate
+        Button chooseJava = new Button { Text = "Choose java.exe", AutoSize = true };
+        chooseJava.Click += delegate
         {
             using (OpenFileDialog f = new OpenFileDialog { Filter = "Java runtime|java.exe", CheckFileExists = true })
                 if (f.ShowDialog(this) == DialogResult.OK) java.Text = f.FileName;
         };
-        page.Controls.Add(jp);
+        page.Controls.Add(chooseJava);
         Add(page, "Game port");
         page.Controls.Add(port);
         Add(page, "Minecraft memory (MiB)");
@@ -460,8 +460,8 @@ public sealed class GamePanel : UserControl
                 "action", op, "requestId", Guid.NewGuid().ToString("D"), "at", DateTime.UtcNow.ToString("o"));
             // Health uses its own receipt file so it never overwrites the lifecycle receipt that
             // gates start and stop.
-            string health = op == "health" ? Path.Combine(JournalRoot, "health-" + row.Id + ".json") : receipt; Journal(health, record);
-            Dispatch(row.Id, op, health, record);
+            string receiptFile = op == "health" ? Path.Combine(JournalRoot, "health-" + row.Id + ".json") : receipt; Journal(receiptFile, record);
+            Dispatch(row.Id, op, receiptFile, record);
             Status(op + " dispatch acknowledged. Check last command result to read the exact canonical outcome before another lifecycle action.");
         });
     }

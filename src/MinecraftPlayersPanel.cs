@@ -124,11 +124,11 @@ public sealed class MinecraftPlayersPanel : UserControl {
           if(Flag(prior,"pending")||(priorResult!=null&&Flag(priorResult,"connected")))throw new NodeError("PLAYER_STOP_AND_RECONCILE_BEFORE_RECONFIGURE");}}
       // Profile index maps: 0 gives vanilla 1.12.2, 1 gives vanilla 1.20.1, 2 gives Forge profile
       // on 1.12.2.
-      string version=selectedProfile==1?"1.20.1":"1.12.2",profileId=selectedProfile==2?"forge1-vanilla-registry":"vanilla";
+      string gameVersion=selectedProfile==1?"1.20.1":"1.12.2",profileId=selectedProfile==2?"forge1-vanilla-registry":"vanilla";
       // Empty entries are dropped, so "a,,b, " yields ["a","b"].
       var mods=new List<string>();foreach(string raw in selectedMods.Split(',')){string value=raw.Trim();if(value.Length>0)mods.Add(value);}
-      var target=Wire.Obj("host",selectedHost,"port",selectedPort,"version",version,"profile",profileId,"server_only_mods",mods.ToArray(),"online_mode",true);
-      int version2=epoch;Check(version2);var result=Map(Request("/api/v1/game-servers/"+server.Id+"/players/configure",Wire.Obj("expected_server_node_id",Wire.Uuid(Text(server.Data,"node_id")),"target",target)));Check(version2);
+      var target=Wire.Obj("host",selectedHost,"port",selectedPort,"version",gameVersion,"profile",profileId,"server_only_mods",mods.ToArray(),"online_mode",true);
+      int version=epoch;Check(version);var result=Map(Request("/api/v1/game-servers/"+server.Id+"/players/configure",Wire.Obj("expected_server_node_id",Wire.Uuid(Text(server.Data,"node_id")),"target",target)));Check(version);
       // The reply must echo the same server and host node and must report that nothing was
       // started; anything else is treated as a mismatch.
       if(Text(result,"server_id")!=server.Id||Text(result,"node_id")!=Text(server.Data,"node_id")||Flag(result,"game_started")||Flag(result,"player_connected"))throw new NodeError("PLAYER_CONFIGURATION_MISMATCH");

@@ -61,7 +61,7 @@ public sealed class NodeWindow : Form {
    if (agent != null) agent.Stop();
    agent = null;
    enrollment.ClearSession();
-   SetGameSession(false);
+   SetPanelSession(false);
    SetStatus("Disconnected locally. Cloud heartbeat will expire; existing game processes remain under their normal controls.");
   };
   layout.Controls.Add(disconnect);
@@ -70,7 +70,7 @@ public sealed class NodeWindow : Form {
   layout.Controls.Add(new Label { AutoSize = true, MaximumSize = new Size(780, 0), Text = "Requires Windows 7 SP1 or newer with .NET Framework 4.8. Machine services require separate owner setup and Windows elevation. Games and reviewed WorkForce profiles run in the restricted worker; desktop and file access uses the visible signed-in user helper. Physical Dell boot, desktop and gameplay acceptance remain to be verified." });
   page.Controls.Add(layout); tabs.TabPages.Add(page);
   var gamesPage = new TabPage("Minecraft and FiveM");
-  games = new GamePanel(RequestFromPanel, NodeId) { Dock = DockStyle.Fill }; SetGameSession(false); gamesPage.Controls.Add(games); tabs.TabPages.Add(gamesPage);
+  games = new GamePanel(RequestFromPanel, NodeId) { Dock = DockStyle.Fill }; SetPanelSession(false); gamesPage.Controls.Add(games); tabs.TabPages.Add(gamesPage);
   var systemPage = new TabPage("System and boot services");
   systemPanel = new SystemPanel(RequestFromPanel, NodeId, delegate {
    if (agent != null) { agent.Stop(); agent = null; }
@@ -98,7 +98,7 @@ public sealed class NodeWindow : Form {
    Interlocked.Increment(ref authEpoch);
    password.Clear();
    enrollment.ClearSession();
-   SetGameSession(false);
+   SetPanelSession(false);
    // The window hides to the tray instead of closing only when it owns an agent it started itself
    // (running is null), the user closed it, and no tray exit was chosen. The session is still
    // cleared above, so reopening needs a new sign-in.
@@ -137,7 +137,7 @@ public sealed class NodeWindow : Form {
  /// then act on nodes they choose, not on this PC.
  /// </summary>
  string NodeId() { return controllerOnly || identity == null ? "" : Wire.Text(identity, "node_id"); }
- void SetGameSession(bool ready) {
+ void SetPanelSession(bool ready) {
   if (remote != null) remote.SetSession(ready);
   if (systemPanel != null) systemPanel.SetSession(ready);
   if (players != null) players.SetSession(ready);
@@ -195,7 +195,7 @@ public sealed class NodeWindow : Form {
   // cleared right away. The secret then lives only in this closure until the finally block.
   string endpoint = origin.Text, account = email.Text, secret = password.Text;
   bool enableStartup = startup.Checked;
-  password.Clear(); connect.Enabled = false; manage.Enabled = false; controllerOnly = false; SetGameSession(false);
+  password.Clear(); connect.Enabled = false; manage.Enabled = false; controllerOnly = false; SetPanelSession(false);
   SetStatus("Verifying current Cloud membership and this node identity…");
   ThreadPool.QueueUserWorkItem(delegate {
   try {
@@ -224,7 +224,7 @@ public sealed class NodeWindow : Form {
    // The epoch is checked again on the UI thread, because a disconnect can land between the check
    // above and this posted delegate.
    BeginInvoke(new Action(delegate {
-    if (attempt == Interlocked.CompareExchange(ref authEpoch, 0, 0)) SetGameSession(true);
+    if (attempt == Interlocked.CompareExchange(ref authEpoch, 0, 0)) SetPanelSession(true);
    }));
    SetStatus("Node enrolled: " + Wire.Text(identity, "node_id") + ". " + (enableStartup ? "Automatic connection at this user's Windows sign-in enabled." : "Automatic startup not enabled.") + " Installed: " + startupState);
   } catch(NodeError e) { SetStatus(e.Code + ". No automatic enrollment retry; existing identities and worlds are preserved."); }
@@ -236,7 +236,7 @@ public sealed class NodeWindow : Form {
  void ManageClick(object sender, EventArgs args) {
   int attempt = Interlocked.Increment(ref authEpoch);
   string endpoint = origin.Text, account = email.Text, secret = password.Text;
-  password.Clear(); connect.Enabled = false; manage.Enabled = false; SetGameSession(false);
+  password.Clear(); connect.Enabled = false; manage.Enabled = false; SetPanelSession(false);
   SetStatus("Verifying current Cloud membership for remote management…");
   ThreadPool.QueueUserWorkItem(delegate {
    try {
@@ -248,7 +248,7 @@ public sealed class NodeWindow : Form {
     // enrolling session into controller-only mode.
     controllerOnly = true;
     BeginInvoke(new Action(delegate {
-     if (attempt == Interlocked.CompareExchange(ref authEpoch, 0, 0)) SetGameSession(true);
+     if (attempt == Interlocked.CompareExchange(ref authEpoch, 0, 0)) SetPanelSession(true);
     }));
     SetStatus("Signed in to manage existing nodes. Choose your Dell in System or Remote desktop and files. This sign-in did not enroll this PC or change its startup.");
    } catch(NodeError e) { SetStatus(e.Code + ". Remote management sign-in failed."); }
