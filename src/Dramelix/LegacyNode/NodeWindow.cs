@@ -205,20 +205,20 @@ public sealed class NodeWindow : Form {
    if (attempt != Interlocked.CompareExchange(ref authEpoch, 0, 0)) {
     enrollment.ClearSession(); return;
    }
-   if (System.IO.File.Exists(System.IO.Path.Combine(MachineIdentity.Root, "binding.json")))
+   if (System.IO.File.Exists(ServiceHost.BindingPath))
     ServiceHost.ConfigureLocalGameTools(result);
    string startupState = Startup.Install(Application.ExecutablePath, LegacyNode.DataRoot, enableStartup);
    identity = result;
    // A local agent is started only when no machine binding file exists. With a binding present,
    // the visible user helper is started below and local game tools are configured above instead.
-   if (agent == null && !System.IO.File.Exists(System.IO.Path.Combine(MachineIdentity.Root, "binding.json"))) {
+   if (agent == null && !System.IO.File.Exists(ServiceHost.BindingPath)) {
     var started = new Agent(cloud, identity, LegacyNode.DataRoot);
     started.Status = SetStatus; agent = started; started.Start();
     // A disconnect that landed after the epoch check above found no agent to stop, so the one
     // started here is stopped again.
     if (attempt != Interlocked.CompareExchange(ref authEpoch, 0, 0)) { started.Stop(); if (agent == started) agent = null; return; }
    }
-   if (System.IO.File.Exists(System.IO.Path.Combine(MachineIdentity.Root, "binding.json"))) {
+   if (System.IO.File.Exists(ServiceHost.BindingPath)) {
     try { ServiceHost.StartVisibleUserHelper(); } catch { }
    }
    // The epoch is checked again on the UI thread, because a disconnect can land between the check
